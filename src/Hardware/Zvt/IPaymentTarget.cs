@@ -1,0 +1,12 @@
+namespace LanlaRo.Hardware.Zvt;
+
+// §4.4 adapter: one payment transaction per PayAsync call.
+public interface IPaymentTarget
+{
+    /// <summary>
+    /// Amount is in whole cents, so 12.50 is passed as 1250.
+    /// </summary>
+    Task<PaymentResult> PayAsync(long amountCents, Action<string>? onIntermediate = null);
+    Task AbortAsync();
+    Task<bool> ProbeAsync();
+}

@@ -1,0 +1,10 @@
+namespace LanlaRo.Hardware.Zvt;
+
+// §4.4 adapter: an IZvtTrace — where agent log lines and lifecycle milestones go.
+public interface IZvtTrace
+{
+    /// <summary>
+    /// Receives single log lines; no level or timestamp is passed in.
+    /// </summary>
+    void Line(string text);
+}

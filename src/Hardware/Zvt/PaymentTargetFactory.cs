@@ -1,0 +1,29 @@
+using System.Text.RegularExpressions;
+
+namespace LanlaRo.Hardware.Zvt;
+
+// §1.5: create an IPaymentTarget from a transport spec string; the spec is
+// validated against the allowed tcp/serial forms first.
+public static partial class PaymentTargetFactory
+{
+    /// <summary>
+    /// Accepts "zvt:tcp:host:port" with a 1–5 digit port, or "zvt:serial:name" with an optional
+    /// numeric suffix; ECMAScript mode makes \w and \d ASCII-only.
+    /// </summary>
+    [GeneratedRegex(@"^zvt:(tcp:[\w.-]+:\d{1,5}|serial:[\w.]+(:\d+)?)$", RegexOptions.ECMAScript)]
+    private static partial Regex TransportRegex();
+
+    public static bool IsValidTransport(string spec) => TransportRegex().IsMatch(spec);
+
+    public static IPaymentTarget Create(string spec, int timeoutMs = 180_000, IZvtTrace? trace = null)
+    {
+        // Validating here means every target built by this factory carries a spec that matched the
+        // pattern.
+        if (!IsValidTransport(spec))
+        {
+            throw new ArgumentException("invalid payment target: " + spec);
+        }
+        // With no trace given, a file trace is used, so callers never pass null onward.
+        return new AgentPaymentTarget(spec, timeoutMs, trace ?? new ZvtFileTrace());
+    }
+}
