@@ -59,7 +59,7 @@ public sealed class NewProfileForm : Form
     /// </summary>
     public string ServerUrl => _url.Text.Trim();
 
-    private static readonly (string Name, string Hex)[] Farben =
+    internal static readonly (string Name, string Hex)[] Farben =
     {
         ("Orange", "#E8A33D"), ("Türkis", "#00A0A0"), ("Grün", "#3FA34D"),
         ("Rot", "#C4453C"), ("Lila", "#6D5BFF"),

@@ -19,7 +19,7 @@ public sealed class NetPrinterTarget : IPrinterTarget
         if (await Task.WhenAny(connect, Task.Delay(3000)) != connect)
             throw new TimeoutException("printer connect timeout");
         await connect;
-        await client.GetStream().WriteAsync(data);
+        await client.GetStream().WriteAsync(data, 0, data.Length);
     }
 
     // Erreichbarkeit: ein kurzer TCP-Connect-Test.

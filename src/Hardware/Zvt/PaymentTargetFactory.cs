@@ -10,10 +10,10 @@ public static partial class PaymentTargetFactory
     /// Accepts "zvt:tcp:host:port" with a 1–5 digit port, or "zvt:serial:name" with an optional
     /// numeric suffix; ECMAScript mode makes \w and \d ASCII-only.
     /// </summary>
-    [GeneratedRegex(@"^zvt:(tcp:[\w.-]+:\d{1,5}|serial:[\w.]+(:\d+)?)$", RegexOptions.ECMAScript)]
-    private static partial Regex TransportRegex();
+    private static readonly Regex TransportRegex =
+        new(@"^zvt:(tcp:[\w.-]+:\d{1,5}|serial:[\w.]+(:\d+)?)$", RegexOptions.ECMAScript);
 
-    public static bool IsValidTransport(string spec) => TransportRegex().IsMatch(spec);
+    public static bool IsValidTransport(string spec) => TransportRegex.IsMatch(spec);
 
     public static IPaymentTarget Create(string spec, int timeoutMs = 180_000, IZvtTrace? trace = null)
     {
