@@ -18,6 +18,7 @@ internal static class Program
     private static void Main()
     {
         VelopackApp.Build().Run();
+        AgentHost.Start();
         ApplicationConfiguration.Initialize();
 
         _store = new ProfileStore(ProfileStore.DefaultPath);
@@ -31,6 +32,7 @@ internal static class Program
 
         if (_openForms > 0)
             Application.Run();
+        AgentHost.Stop();
 
         if (_pendingUpdate != null)
             Updater.ApplyOnExit(_pendingUpdate);

@@ -112,6 +112,7 @@ public sealed class AgentPaymentTarget : IPaymentTarget
         return new PaymentReceipt
         {
             CardBrand = (string?)n["cardBrand"],
+            Pan = (string?)n["pan"],
             TraceNumber = (string?)n["traceNumber"],
             TerminalId = (string?)n["terminalId"],
             AuthCode = (string?)n["authCode"],
