@@ -21,6 +21,12 @@ internal static class Program
         AgentHost.Start();
         ApplicationConfiguration.Initialize();
 
+        // Richtet den USB-Bondrucker ein; fragen muss der Aufrufer, still aufgeben gilt nicht.
+        ProvisionResult printer = new PrinterProvisioner(new WindowsPrinterService()).EnsureDorsalorBon();
+        if (printer.Outcome is ProvisionOutcome.Ambiguous or ProvisionOutcome.NeedsElevation)
+            MessageBox.Show(printer.Message, "Bondrucker",
+                MessageBoxButtons.OK, MessageBoxIcon.Warning);
+
         _store = new ProfileStore(ProfileStore.DefaultPath);
         // Ein NativeHost fuer alle Fenster: die Hardware-Sperren gelten programmweit.
         _host = new NativeHost(_store.DeviceSettings, _store.SaveDeviceSettings, PrinterTargetFactory.Create);
