@@ -187,6 +187,8 @@ public sealed class NativeHost(
                         Printer = (string?)obj["printer"],
                         DrawerPin = (int?)obj["drawerPin"] == 5 ? 5 : 2,
                         ServerUrl = (string?)obj["serverUrl"] ?? "https://app.kasse.example",
+                        // The page sends no update channel, so the stored one is kept.
+                        UpdateChannel = getSettings().UpdateChannel,
                     });
                     return Ok(id);
                 }

@@ -138,6 +138,7 @@ public sealed class ProfileStore
         {
             Printer = s.Printer,
             DrawerPin = s.DrawerPin,
+            UpdateChannel = s.UpdateChannel,
         });
     }
 }

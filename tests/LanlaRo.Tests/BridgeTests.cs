@@ -21,7 +21,8 @@ public class BridgeTests
     [Fact]
     public async Task SettingsPrintDrawerAndStatusGoThroughTheBridge()
     {
-        var (host, _) = Wire();
+        var (host, store) = Wire();
+        store.SaveDeviceSettings(new AppSettings { UpdateChannel = "beta" });
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -32,6 +33,8 @@ public class BridgeTests
             var settings = await Send(host, "{\"id\":2,\"cmd\":\"getSettings\"}");
             Assert.Equal($"net:127.0.0.1:{port}", (string?)settings["printer"]);
             Assert.Equal(5, (int)settings["drawerPin"]!);
+            // The page sends no update channel, so the stored one stays.
+            Assert.Equal("beta", store.DeviceSettings().UpdateChannel);
 
             Task<byte[]> received = Receive(listener);
             Assert.True((bool)(await Send(host, "{\"id\":3,\"cmd\":\"print\",\"bytesB64\":\"SGFsbG8=\"}"))["ok"]!);

@@ -41,6 +41,9 @@ public class ProfileTests
         store.Remove("kasse");
         Assert.Equal(new[] { "main", "kasse-2" }, store.Load().Profiles.Select(p => p.Id));
         Assert.Equal("Bon", store.DeviceSettings().Printer);
+
+        store.SaveDeviceSettings(store.DeviceSettings() with { UpdateChannel = "beta" });
+        Assert.Equal("beta", store.DeviceSettings().UpdateChannel);
     }
 
     [Fact]
