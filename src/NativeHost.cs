@@ -121,7 +121,7 @@ public sealed class NativeHost(
                         return Err(id, "payment already in progress");
                     try
                     {
-                        IPaymentTarget payment = CreatePayment(transport);
+                        using IPaymentTarget payment = CreatePayment(transport);
                         // Published so that cancelCard, which takes no gate, can abort this
                         // payment while PayAsync is still awaited.
                         _activePayment = payment;
@@ -163,8 +163,9 @@ public sealed class NativeHost(
                     if (!PaymentTargetFactory.IsValidTransport(transport))
                         return Err(id, "invalid transport");
                     // Creates a new terminal connection for each check, outside both gates, so a
-                    // probe may overlap a running payment.
-                    bool ok = await CreatePayment(transport).ProbeAsync();
+                    // probe may overlap a running payment; the connection is disposed after the check.
+                    using IPaymentTarget target = CreatePayment(transport);
+                    bool ok = await target.ProbeAsync();
                     return Json(new JsonObject
                     {
                         ["id"] = id, ["ok"] = true, ["terminal"] = ok ? "ready" : "unreachable",

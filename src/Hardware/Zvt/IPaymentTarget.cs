@@ -1,7 +1,7 @@
 namespace LanlaRo.Hardware.Zvt;
 
 // §4.4 adapter: one payment transaction per PayAsync call.
-public interface IPaymentTarget
+public interface IPaymentTarget : IDisposable
 {
     /// <summary>
     /// Amount is in whole cents, so 12.50 is passed as 1250.
