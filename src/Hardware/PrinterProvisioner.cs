@@ -1,7 +1,7 @@
 namespace LanlaRo.Hardware;
 
 /// <summary>
-/// Legt den Beleg-Drucker beim ersten Start / nach einer Migration selbst an (Plan §6.9, Tests 19+20).
+/// Legt den Beleg-Drucker beim ersten Start / nach einer Migration selbst an.
 /// Neu eingesteckt UND schon vorhanden -> nichts. Port verschoben -> nur den Port korrigieren. Mehrere
 /// -> fragen (das macht der Aufrufer, dies ist nur eine Prüfung). Fehlt die Berechtigung -> <see cref="ProvisionOutcome.NeedsElevation"/>,
 /// NIE still aufgeben.

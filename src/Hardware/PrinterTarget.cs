@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace LanlaRo.Hardware;
 
 /// <summary>
-/// Welchem <see cref="IPrinterTarget"/> ein Druckerwert in den Einstellungen zugeordnet wird (Plan §8).
+/// Welchem <see cref="IPrinterTarget"/> ein Druckerwert in den Einstellungen zugeordnet wird.
 /// <c>net:HOST:PORT</c> → Netzwerk-RAW; sonst der Name eines windows-install'ierten Druckers → winspool.
 /// </summary>
 public record PrinterSpec(PrinterKind Kind, string Host, int Port, string PrinterName)
@@ -41,7 +41,7 @@ public static class PrinterTargetFactory
 }
 
 /// <summary>
-/// Schreibt RAW-Bytes über den Windows-Spooler in einen **benannten** Windows-Drucker (Plan §6.9).
+/// Schreibt RAW-Bytes über den Windows-Spooler in einen **benannten** Windows-Drucker.
 /// Daran hängt auch der USB-Bondrucker: der Provisioner hat beim Start einen Windows-Drucker mit
 /// <c>LanlaRo.Hardware.PrinterProvisioner.PrinterName</c> angelegt.
 /// </summary>

@@ -1,6 +1,6 @@
 namespace LanlaRo.Profiles;
 
-// Hardcoded defaults + main profile identity (§1.5/§4.4).
+// Hardcoded defaults + main profile identity.
 public static class ProfileDefaults
 {
     /// <summary>

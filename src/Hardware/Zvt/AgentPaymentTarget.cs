@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 namespace LanlaRo.Hardware.Zvt;
 
 /// <summary>
-/// ZVT-Zahlungsterminal über den lokalen Zahlungs-Agenten (Plan §9.9).
+/// ZVT-Zahlungsterminal über den lokalen Zahlungs-Agenten.
 ///
 /// Die ZVT-Technik lebt **nicht** in diesem Programm, sondern in einem eigenen Dienst auf
 /// dem Kassenrechner. Das Programm spricht den Agenten hier per HTTP auf <c>127.0.0.1</c> an.

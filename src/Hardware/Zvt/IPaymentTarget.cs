@@ -1,6 +1,6 @@
 namespace LanlaRo.Hardware.Zvt;
 
-// §4.4 adapter: one payment transaction per PayAsync call.
+// One payment transaction per PayAsync call.
 public interface IPaymentTarget : IDisposable
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace LanlaRo.Hardware.Zvt;
 
-// §4.4 adapter: an IZvtTrace — where agent log lines and lifecycle milestones go.
+// Where agent log lines and lifecycle milestones go.
 public interface IZvtTrace
 {
     /// <summary>

@@ -1,7 +1,7 @@
 namespace LanlaRo.Hardware.Zvt;
 
 /// <summary>
-/// Ergebnis einer Zahlung ueber den lokalen Zahlungs-Agenten (Plan §9.9).
+/// Ergebnis einer Zahlung ueber den lokalen Zahlungs-Agenten.
 /// </summary>
 public sealed record PaymentResult(string Status, long AmountCents, PaymentReceipt? Receipt = null, string? Raw = null);
 

@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace LanlaRo.Hardware.Zvt;
 
-// §1.5: create an IPaymentTarget from a transport spec string; the spec is
+// Creates an IPaymentTarget from a transport spec string; the spec is
 // validated against the allowed tcp/serial forms first.
 public static partial class PaymentTargetFactory
 {
