@@ -47,7 +47,7 @@ public sealed class NativeHost(
         => paymentFactory(transport);
 
     /// <summary>Returns the single-line JSON reply.</summary>
-    public async System.Threading.Tasks.Task<string> HandleAsync(string messageJson)
+    public async Task<string> HandleAsync(string messageJson)
     {
         int id = 0;
         try

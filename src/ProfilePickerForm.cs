@@ -43,7 +43,7 @@ public sealed class ProfilePickerForm : Form
     private Control Zeile(KasseProfile p)
     {
         // Marks profiles that already have a window; choosing one still calls OpenProfile.
-        bool offen = System.Linq.Enumerable.Any(Program.Windows, w => w.ProfileId == p.Id);
+        bool offen = Program.Windows.Any(w => w.ProfileId == p.Id);
         var b = new Button
         {
             Width = 360,

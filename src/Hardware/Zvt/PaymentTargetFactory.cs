@@ -4,7 +4,7 @@ namespace LanlaRo.Hardware.Zvt;
 
 // Creates an IPaymentTarget from a transport spec string; the spec is
 // validated against the allowed tcp/serial forms first.
-public static partial class PaymentTargetFactory
+public static class PaymentTargetFactory
 {
     /// <summary>
     /// Accepts "zvt:tcp:host:port" with a 1–5 digit port, or "zvt:serial:name" with an optional

@@ -16,7 +16,7 @@ public sealed class ZvtFileTrace : IZvtTrace
     public ZvtFileTrace(string? path = null)
         => _path = path ?? DefaultPath;
 
-    public static string DefaultPath => System.IO.Path.Combine(
+    public static string DefaultPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "Dorsalor", "zvt-log.txt");
 
@@ -26,12 +26,12 @@ public sealed class ZvtFileTrace : IZvtTrace
         {
             lock (Gate)
             {
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_path)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
                 // The size is checked before the append, so the file can grow slightly past 1 MiB
                 // before it is reset.
-                if (System.IO.File.Exists(_path) && new System.IO.FileInfo(_path).Length > MaxBytes)
-                    System.IO.File.Delete(_path);
-                System.IO.File.AppendAllText(_path,
+                if (File.Exists(_path) && new FileInfo(_path).Length > MaxBytes)
+                    File.Delete(_path);
+                File.AppendAllText(_path,
                     $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}  {text}{Environment.NewLine}");
             }
         }
@@ -42,6 +42,6 @@ public sealed class ZvtFileTrace : IZvtTrace
 /// <summary>In-Memory-Log — fuer die Tests.</summary>
 public sealed class ZvtMemoryTrace : IZvtTrace
 {
-    public System.Collections.Generic.List<string> Lines { get; } = new();
+    public List<string> Lines { get; } = new();
     public void Line(string text) { lock (Lines) Lines.Add(text); }
 }
