@@ -4,7 +4,7 @@ public sealed record KasseProfile
 {
     public required string Id { get; init; }
     public required string Name { get; init; }
-    public string Color { get; init; } = "#6D5BFF";
+    public string Color { get; init; } = ProfileDefaults.MainColor;
     public string ServerUrl { get; init; } = "https://app.dorsalor.de";
     public required string WebViewProfile { get; init; }
 
@@ -43,6 +43,6 @@ public sealed record ProfileConfig
     public int DrawerPin { get; init; } = 2;
     public string ServerUrl { get; init; }
     public string UpdateChannel { get; init; }
-    public string DefaultProfileId { get; init; } = "main";
+    public string DefaultProfileId { get; init; } = ProfileDefaults.MainProfileId;
     public List<KasseProfile> Profiles { get; init; } = new();
 }

@@ -40,16 +40,16 @@ public sealed class ProfileStore
         // Legacy-Migration: Datei fehlt oder enthaelt noch keine Profile.
         return cfg with
         {
-            DefaultProfileId = "main",
+            DefaultProfileId = ProfileDefaults.MainProfileId,
             Profiles = new List<KasseProfile>
             {
                 new KasseProfile
                 {
-                    Id = "main",
-                    Name = "Hauptkasse",
-                    Color = "#6D5BFF",
+                    Id = ProfileDefaults.MainProfileId,
+                    Name = ProfileDefaults.MainProfileName,
+                    Color = ProfileDefaults.MainColor,
                     ServerUrl = string.IsNullOrWhiteSpace(cfg.ServerUrl) ? "https://app.dorsalor.de" : cfg.ServerUrl,
-                    WebViewProfile = "main",
+                    WebViewProfile = ProfileDefaults.MainProfileId,
                 }
             }
         };
