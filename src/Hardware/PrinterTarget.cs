@@ -52,7 +52,7 @@ public sealed class WinspoolPrinterTarget : IPrinterTarget
     /// level 1.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct DOCINFO { public string pDocName; public string? pOutputFile; public string pDatatype; }
+    private struct DOC_INFO_1 { public string pDocName; public string? pOutputFile; public string pDatatype; }
 
     [DllImport("winspool.Drv", EntryPoint = "OpenPrinterW", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool OpenPrinter(string src, out nint h, nint pd);
@@ -61,7 +61,7 @@ public sealed class WinspoolPrinterTarget : IPrinterTarget
     private static extern bool ClosePrinter(nint h);
 
     [DllImport("winspool.Drv", EntryPoint = "StartDocPrinterW", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool StartDocPrinter(nint h, int level, ref DOCINFO di);
+    private static extern bool StartDocPrinter(nint h, int level, ref DOC_INFO_1 di);
 
     [DllImport("winspool.Drv", EntryPoint = "EndDocPrinter", SetLastError = true)]
     private static extern bool EndDocPrinter(nint h);
@@ -86,7 +86,7 @@ public sealed class WinspoolPrinterTarget : IPrinterTarget
         {
             // The RAW datatype makes the spooler pass the bytes to the printer unchanged, without
             // driver rendering.
-            var doc = new DOCINFO { pDocName = "Dorsalor Bon", pDatatype = "RAW" };
+            var doc = new DOC_INFO_1 { pDocName = "Dorsalor Bon", pDatatype = "RAW" };
             if (!StartDocPrinter(h, 1, ref doc)) throw new InvalidOperationException("StartDocPrinter fehlgeschlagen");
             if (!StartPagePrinter(h)) throw new InvalidOperationException("StartPagePrinter fehlgeschlagen");
             // WritePrinter takes a native pointer, so the bytes are copied into unmanaged memory.
