@@ -183,13 +183,13 @@ public sealed class NativeHost(
                 }
                 case "saveSettings":
                 {
-                    saveSettings(new AppSettings
+                    // Starts from the stored settings, so what the page does not send (the update
+                    // channel) is kept.
+                    saveSettings(getSettings() with
                     {
                         Printer = (string?)obj["printer"],
                         DrawerPin = (int?)obj["drawerPin"] == 5 ? 5 : 2,
                         ServerUrl = (string?)obj["serverUrl"] ?? "https://app.kasse.example",
-                        // The page sends no update channel, so the stored one is kept.
-                        UpdateChannel = getSettings().UpdateChannel,
                     });
                     return Ok(id);
                 }
