@@ -1,6 +1,10 @@
 using System.ComponentModel;
 using LanlaRo.Hardware;
 
+// The provisioner's test sets PATH and PRINT_STUB_STATE for the whole process, and setenv beside another
+// thread's getenv (Xlib reading DISPLAY for the settings form's test) is not safe: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LanlaRo.Tests;
 
 public class PrinterTests
